@@ -16,7 +16,7 @@ namespace DuinoClient
     /// </summary>
     public class FSReader
     {
-        public const string ServerPath = "http://192.168.2.44:8221/";
+        public static readonly string ServerPath = Environment.GetEnvironmentVariable("DUINOFINDER_SERVER") ?? "http://192.168.2.44:8221/";
         /// <summary>
         /// Offered as starting locations when no history file exists: file system root, the home
         /// folder with a trailing slash, and the server.
@@ -449,7 +449,9 @@ namespace DuinoClient
         public void EmitException(Exception exc)
         {
             // A null result goes out first so a listener waiting for completion is released even
-            // on failure.
+            // on failure. A failed or cancelled download from DoCopy never reaches its swapped
+            // handler, so the normal one is restored here.
+            client.Result = EmitResult;
             EmitResult(null);
             if (Exceptions != null)
                 Exceptions(exc);

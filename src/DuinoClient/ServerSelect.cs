@@ -28,9 +28,9 @@ namespace DuinoClient
 			uclient.EnableBroadcast = true;
 			uclient.DataReceived += DataReceived;
 			uclient.Start( );
-			// A one-byte zero payload is sent to UDP port 8221 on the limited broadcast address.
-			// Replies come back to the port chosen by Start.
-			uclient.SendTo( "255.255.255.255", 8221, new byte[1] { 0 });
+			// A one-byte zero payload is sent to UDP port 8221 on the limited broadcast address, or
+			// on the address in DUINOFINDER_DISCOVERY. Replies come back to the port chosen by Start.
+			uclient.SendTo( Environment.GetEnvironmentVariable("DUINOFINDER_DISCOVERY") ?? "255.255.255.255", 8221, new byte[1] { 0 });
 		}
 
 		private void Build()
