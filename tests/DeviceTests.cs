@@ -36,9 +36,9 @@ namespace DuinoFinder.Tests
 		}
 
 		/// <summary>
-		/// Runs one FSReader operation, waits for its result and checks that it reported no error.
+		/// Runs one FSReader operation, waits for its result and checks how many errors it reported.
 		/// </summary>
-		public static object Run (Action<FSReader> operation, FSReader reader = null)
+		public static object Run (Action<FSReader> operation, FSReader reader = null, int failures = 0)
 		{
 			reader = reader ?? new FSReader ();
 			bool done = false;
@@ -51,7 +51,7 @@ namespace DuinoFinder.Tests
 			reader.Exceptions = errors.Add;
 			operation (reader);
 			Gui.Until (() => done);
-			Assert.Empty (errors);
+			Assert.Equal (failures, errors.Count);
 			return result;
 		}
 
@@ -64,13 +64,7 @@ namespace DuinoFinder.Tests
 		public void AFailedCopyFromTheDeviceLeavesTheNextListingWhole ()
 		{
 			var reader = new FSReader ();
-			var errors = new List<Exception> ();
-			bool done = false;
-			reader.Exceptions = errors.Add;
-			reader.Result = r => done = true;
-			reader.DoCopy (new StringCollection { Url + "missing.txt" });
-			Gui.Until (() => done);
-			Assert.Single (errors);
+			Run (r => r.DoCopy (new StringCollection { Url + "missing.txt" }), reader, 1);
 			var listed = (List<FileSystemItem>)Run (r => r.GetDirInfo (Url), reader);
 			Assert.Contains ("b.js", listed.Select (i => i.Name));
 		}
