@@ -86,10 +86,8 @@ namespace MonoMac.AppKit
 
 		public NSMenu (string title)
 		{
-			Title = title;
 		}
 
-		public string Title { get; set; }
 		public bool AutoEnablesItems { get; set; }
 		public NSMenuDelegate Delegate { get; set; }
 
