@@ -67,6 +67,19 @@ namespace DuinoFinder.Tests
 			Run (r => r.DoCopy (new StringCollection { Url + "missing.txt" }), reader, 1);
 			var listed = (List<FileSystemItem>)Run (r => r.GetDirInfo (Url), reader);
 			Assert.Contains ("b.js", listed.Select (i => i.Name));
+
+			// Cancelled while the device is still sending: the device goes on serving.
+			using (var big = File.Create (Served ("big.bin")))
+				big.SetLength (1500L << 20);
+			bool sending = false;
+			Gui.Get<HttpClient> (reader, "client").DownloadProgressChanged += (s, e) => sending = true;
+			Run (r => {
+				r.DoCopy (new StringCollection { Url + "big.bin" });
+				Gui.Until (() => sending);
+				r.Cancel ();
+			}, reader, 1);
+			listed = (List<FileSystemItem>)Run (r => r.GetDirInfo (Url), reader);
+			Assert.Contains ("b.js", listed.Select (i => i.Name));
 		}
 
 		[Fact]

@@ -44,8 +44,14 @@ namespace DuinoServer
 		static void Run (Action step)
 		{
 			new Thread (() => {
-				while (true)
-					step ();
+				while (true) {
+					// A client that goes away while its reply is going out ends that request only.
+					try {
+						step ();
+					} catch (Exception e) {
+						Console.WriteLine (e.Message);
+					}
+				}
 			}) { IsBackground = true }.Start ();
 		}
 
@@ -61,8 +67,8 @@ namespace DuinoServer
 					if (Directory.Exists (path))
 						reply = Listing (path);
 					else if (File.Exists (path)) {
-						byte[] data = File.ReadAllBytes (path);
-						response.OutputStream.Write (data, 0, data.Length);
+						using (var file = File.OpenRead (path))
+							file.CopyTo (response.OutputStream);
 						reply = null;
 					} else
 						throw new FileNotFoundException ();
