@@ -46,6 +46,12 @@ namespace DuinoFinder.Tests
 			string home = Environment.GetFolderPath (Environment.SpecialFolder.Personal);
 			var listed = (List<FileSystemItem>)DeviceTests.Run (r => r.GetDirInfo ("Home"));
 			Assert.Equal (Directory.GetFileSystemEntries (home).Length, listed.Count);
+			string under = Path.Combine (home, Guid.NewGuid ().ToString ("N"));
+			Directory.CreateDirectory (Path.Combine (under, "inner"));
+			listed = (List<FileSystemItem>)DeviceTests.Run (r => r.GetDirInfo ("home/" + Path.GetFileName (under) + "/"));
+			Directory.Delete (under, true);
+			Assert.Equal (new[] { "inner" }, listed.Select (i => i.Name));
+			Assert.Equal (Path.GetDirectoryName (home), reader.GetParentDir ("home"));
 
 			Directory.CreateDirectory (Gui.AppDir);
 			File.WriteAllText (Path.Combine (Gui.AppDir, "history.txt"), "");

@@ -104,6 +104,7 @@ namespace DuinoClient
         {
 			if (files == null || files.Count == 0)
 				return;
+			ConvertSpecialPathes(files);
 			// The first entry decides whether the whole set is remote, so mixed local and remote
 			// sets are handled by the first one alone.
 			if (IsRemotePath(files[0]))
@@ -151,6 +152,7 @@ namespace DuinoClient
             }
             else
             {
+                path = ConvertSpecialPathes(path);
                 // CopyTo below joins by plain concatenation, so the separator must be present.
                 if (!string.IsNullOrEmpty(path) && path.Last() != Path.DirectorySeparatorChar) path += Path.DirectorySeparatorChar;
                 var fsItems = new List<FileSystemItem>(files.Count);
@@ -199,6 +201,7 @@ namespace DuinoClient
         {
             if (files == null || files.Count == 0)
                 return;
+            ConvertSpecialPathes(files);
             if (IsRemotePath(files[0]))
             {
                 if (IsRemote != null) IsRemote(-1);
@@ -242,7 +245,7 @@ namespace DuinoClient
                 }
                 else
                 {
-                    Directory.CreateDirectory(name);
+                    Directory.CreateDirectory(ConvertSpecialPathes(name));
                     EmitResult(name);
                 }
             }
@@ -264,6 +267,7 @@ namespace DuinoClient
                 }
                 else
                 {
+                    fullName = ConvertSpecialPathes(fullName);
                     if (File.Exists(fullName))
                     {
                         FileInfo fi = new FileInfo(fullName);
@@ -292,7 +296,7 @@ namespace DuinoClient
             {
                 if (!IsRemotePath(path))
                 {
-                    DirectoryInfo info = new DirectoryInfo(path);
+                    DirectoryInfo info = new DirectoryInfo(ConvertSpecialPathes(path));
                     var res = info.Parent;
                     return res != null ? res.FullName : null;
                 }
@@ -430,13 +434,22 @@ namespace DuinoClient
 
         }
 
+        /// <summary>
+        /// "home", alone or as the first part of a path, stands for the home folder.
+        /// </summary>
         string ConvertSpecialPathes(string path)
         {
-            if (path.Equals("home", StringComparison.OrdinalIgnoreCase))
+            if (path.Equals("home", StringComparison.OrdinalIgnoreCase) || path.StartsWith("home/", StringComparison.OrdinalIgnoreCase))
             {
-                return Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                return Environment.GetFolderPath(Environment.SpecialFolder.Personal) + path.Substring(4);
             }
             return path;
+        }
+
+        void ConvertSpecialPathes(StringCollection files)
+        {
+            for (int i = 0; i < files.Count; i++)
+                files[i] = ConvertSpecialPathes(files[i]);
         }
         public void EmitResult(object res)
         {
