@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using DuinoClient;
 using Gtk;
 using MonoMac.AppKit;
@@ -102,6 +103,21 @@ namespace DuinoFinder.Tests
 			Gui.Flush ();
 			Assert.True (Directory.Exists (Path.Combine (dir, "made")));
 			Assert.Contains ("made", Gui.Names (win));
+
+			// Left with Escape: no folder and no placeholder row, and the next Rename renames.
+			win.DoNewFolder (null, null);
+			var entry = Gui.Get<TreeView> (win, "treeview").Children.OfType<Entry> ().Single ();
+			// What the entry does on Escape: marks the edit cancelled, then ends it.
+			typeof(GLib.Object).GetMethod ("SetProperty", BindingFlags.NonPublic | BindingFlags.Instance).Invoke (entry, new object[] { "editing-canceled", new GLib.Value (true) });
+			entry.FinishEditing ();
+			entry.RemoveWidget ();
+			Gui.Flush ();
+			Assert.Equal (new[] { "a.txt", "made" }, Gui.Names (win).OrderBy (n => n));
+			Gui.Select (win, "a.txt");
+			win.BeginRename (null, null);
+			Gui.Type (win, "b.txt");
+			Gui.Flush ();
+			Assert.Equal (new[] { "b.txt", "made" }, Directory.GetFileSystemEntries (dir).Select (Path.GetFileName).OrderBy (n => n));
 		}
 
 		[Fact]

@@ -318,6 +318,7 @@ public class MainWindow: Gtk.Window
         CellRendererText cr_text = new CellRendererText();
         cr_text.Editable = true;
         cr_text.Edited += DoRename;
+        cr_text.EditingCanceled += CancelRename;
         col_name = treeview.AppendColumn("Name", cr_text, new object[]{"text", 1});
         col_name.Resizable = true;
         treeview.AppendColumn("Date", new Gtk.CellRendererText(), new object[]{"text", 2});
@@ -514,6 +515,19 @@ public class MainWindow: Gtk.Window
         else
         {
             reader.Rename(PathFromIter(iter), ea.NewText);
+        }
+    }
+
+    private void CancelRename(object o, EventArgs ea)
+    {
+        // A New Folder left without a name ends as a failed creation: its placeholder row goes.
+        if (isNewFolder)
+        {
+            TreePath path;
+            TreeViewColumn col;
+            treeview.GetCursor(out path, out col);
+            this.treepath = path.ToString();
+            RenameResultHandle(null);
         }
     }
 
