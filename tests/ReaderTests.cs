@@ -48,8 +48,11 @@ namespace DuinoFinder.Tests
 			Assert.Equal (Directory.GetFileSystemEntries (home).Length, listed.Count);
 			string under = Path.Combine (home, Guid.NewGuid ().ToString ("N"));
 			Directory.CreateDirectory (Path.Combine (under, "inner"));
-			listed = (List<FileSystemItem>)DeviceTests.Run (r => r.GetDirInfo ("home/" + Path.GetFileName (under) + "/"));
-			Directory.Delete (under, true);
+			try {
+				listed = (List<FileSystemItem>)DeviceTests.Run (r => r.GetDirInfo ("home/" + Path.GetFileName (under) + "/"));
+			} finally {
+				Directory.Delete (under, true);
+			}
 			Assert.Equal (new[] { "inner" }, listed.Select (i => i.Name));
 			Assert.Equal (Path.GetDirectoryName (home), reader.GetParentDir ("home"));
 
