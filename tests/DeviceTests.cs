@@ -17,7 +17,7 @@ namespace DuinoFinder.Tests
 	/// </summary>
 	public class DeviceTests
 	{
-		static readonly string Root = Gui.Folder ("b.js", "docs/my file.txt", "docs/sub/z.txt");
+		static readonly string Root = Gui.Folder ("b.js", "docs/my file.txt", "docs/#sub/z.txt");
 		static readonly string Url = Serve ();
 
 		static string Serve ()
@@ -87,12 +87,14 @@ namespace DuinoFinder.Tests
 		{
 			var win = Gui.Browse (Url, "b.js", "docs");
 			Gui.Get<TreeView> (win, "treeview").ExpandRow (Gui.Row (win, "docs"), false);
-			Gui.Until (() => Gui.Names (win, "docs").OrderBy (n => n).SequenceEqual (new[] { "my file.txt", "sub" }));
+			Gui.Until (() => Gui.Names (win, "docs").OrderBy (n => n).SequenceEqual (new[] { "#sub", "my file.txt" }));
+			Gui.Get<TreeView> (win, "treeview").ExpandRow (Gui.Row (win, "#sub"), false);
+			Gui.Until (() => Gui.Names (win, "#sub").SequenceEqual (new[] { "z.txt" }));
 
-			win.SetPath (Url + "docs/sub/");
+			win.SetPath (Url + "docs/%23sub/");
 			Gui.Until (() => Gui.Names (win).SequenceEqual (new[] { "z.txt" }));
 			var reader = new FSReader ();
-			Assert.Equal (Url + "docs", reader.GetParentDir (Url + "docs/sub/"));
+			Assert.Equal (Url + "docs", reader.GetParentDir (Url + "docs/%23sub/"));
 			Assert.Null (reader.GetParentDir (Url));
 
 			Assert.Contains ("404", Gui.Error (() => win.SetPath (Url + "missing/")));
@@ -117,26 +119,27 @@ namespace DuinoFinder.Tests
 			StringCollection staged = null;
 			var reader = new FSReader ();
 			reader.SetClipboardFileList = files => staged = files;
-			Run (r => r.DoCopy (new StringCollection { Url + "docs/", Url + "b.js" }), reader);
-			Assert.Equal (2, staged.Count);
+			Run (r => r.DoCopy (new StringCollection { Url + "docs/", Url + "b.js", Url + "docs/%23sub/" }), reader);
+			Assert.Equal (3, staged.Count);
 
 			string local = Gui.Folder ();
 			var pasted = (List<FileSystemItem>)Run (r => r.DoPaste (local, staged));
-			Assert.Equal (2, pasted.Count);
-			Assert.Equal (File.ReadAllText (Served ("docs/sub/z.txt")), File.ReadAllText (Path.Combine (local, "docs/sub/z.txt")));
+			Assert.Equal (3, pasted.Count);
+			Assert.Equal (File.ReadAllText (Served ("docs/#sub/z.txt")), File.ReadAllText (Path.Combine (local, "docs/#sub/z.txt")));
 			Assert.Equal (File.ReadAllText (Served ("docs/my file.txt")), File.ReadAllText (Path.Combine (local, "docs/my file.txt")));
 			Assert.Equal (File.ReadAllText (Served ("b.js")), File.ReadAllText (Path.Combine (local, "b.js")));
+			Assert.Equal (File.ReadAllText (Served ("docs/#sub/z.txt")), File.ReadAllText (Path.Combine (local, "#sub/z.txt")));
 		}
 
 		[Fact]
 		public void PasteLocalFilesOnTheDevice ()
 		{
-			string local = Gui.Folder ("up.txt", "upfolder/deep/x.txt", "upfolder/y.txt");
+			string local = Gui.Folder ("up.txt", "upfolder/#deep/x.txt", "upfolder/y.txt");
 			var files = new StringCollection { Path.Combine (local, "up.txt"), Path.Combine (local, "upfolder") };
 			var pasted = (List<FileSystemItem>)Run (r => r.DoPaste (Url, files));
 			Assert.Equal (new[] { "up.txt", "upfolder" }, pasted.Select (i => i.Name));
 			Assert.Equal ("data of up.txt", File.ReadAllText (Served ("up.txt")));
-			Assert.Equal ("data of upfolder/deep/x.txt", File.ReadAllText (Served ("upfolder/deep/x.txt")));
+			Assert.Equal ("data of upfolder/#deep/x.txt", File.ReadAllText (Served ("upfolder/#deep/x.txt")));
 			Assert.Equal (new[] { Served ("upfolder/y.txt") }, Directory.GetFiles (Served ("upfolder")));
 		}
 
@@ -145,6 +148,7 @@ namespace DuinoFinder.Tests
 		{
 			Directory.CreateDirectory (Served ("del/inner"));
 			File.WriteAllText (Served ("del/inner/a.txt"), "a");
+			File.WriteAllText (Served ("del/inner/a#b.txt"), "c");
 			File.WriteAllText (Served ("del.txt"), "b");
 			var files = new StringCollection { Url + "del/", Url + "del.txt" };
 			Assert.Same (files, Run (r => r.DoDelete (files)));

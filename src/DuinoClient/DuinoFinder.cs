@@ -258,13 +258,14 @@ public class MainWindow: Gtk.Window
     {
         // Column 1 holds the bare name; walking up through the parents builds the path relative to
         // the current root. For "a" inside "docs" with root "/home" the result is "/home/docs/a",
-        // plus a trailing '/' when the row is a folder.
-        string path = tstore.GetValue(iter, 1).ToString();
+        // plus a trailing '/' when the row is a folder. On the device each name is escaped for the URL.
+        Func<string, string> name = n => reader.IsRemotePath(pathSelect.Entry.Text) ? Uri.EscapeDataString(n) : n;
+        string path = name(tstore.GetValue(iter, 1).ToString());
         TreeIter parent;
         TreeIter curr = iter;
         while (tstore.IterParent(out parent, curr))
         {
-            path = (tstore.GetValue(parent, 1)).ToString() + '/' + path;
+            path = name((tstore.GetValue(parent, 1)).ToString()) + '/' + path;
             curr = parent;
         }
 

@@ -393,15 +393,16 @@ namespace DuinoClient
                 if (!Directory.Exists(appdir)) Directory.CreateDirectory(appdir);
                 // Rewrites the file as a whole; empty entries are skipped so they do not come back
                 // as blank history lines.
-                StreamWriter sw = File.CreateText(history);
-                if (items != null)
+                using (StreamWriter sw = File.CreateText(history))
                 {
-                    foreach (var item in items)
+                    if (items != null)
                     {
-                        if (!string.IsNullOrEmpty(item)) sw.WriteLine(item);
+                        foreach (var item in items)
+                        {
+                            if (!string.IsNullOrEmpty(item)) sw.WriteLine(item);
+                        }
                     }
                 }
-                sw.Close();
             }
             catch (Exception exc)
             {

@@ -79,7 +79,7 @@ namespace DuinoClient
 
 			try {
 				string src = files[0];
-				string name = NameFromPath(src);
+				string name = NameFromPath(Uri.UnescapeDataString(src));
 				string to = toDir + name;
 				
 				// first step
@@ -97,7 +97,7 @@ namespace DuinoClient
 				// the async request has already completed.
 				for (int i = 1; i < files.Count; i++) {
 					src = files[i];
-					name = NameFromPath(src);
+					name = NameFromPath(Uri.UnescapeDataString(src));
 					to = toDir + name;
 
 					if (IsDir (src)) { // directory
@@ -136,15 +136,15 @@ namespace DuinoClient
 					continue;
 				
 				if (it.IsDir) {	
-					string res = base.DownloadString(uri + it.Name + '/');
+					string res = base.DownloadString(uri + Uri.EscapeDataString (it.Name) + '/');
 					List<FileSystemItem> list = ToDirInfo (res);
 					
 					if (!Directory.Exists(to))
 						Directory.CreateDirectory(to);
 					
-					_downloadFolder (uri + it.Name + '/', to + Path.DirectorySeparatorChar, list);
+					_downloadFolder (uri + Uri.EscapeDataString (it.Name) + '/', to + Path.DirectorySeparatorChar, list);
 				} else { // item
-					byte[] data = DownloadData (uri + it.Name);
+					byte[] data = DownloadData (uri + Uri.EscapeDataString (it.Name));
 					File.WriteAllBytes (to, data);
 				}
 			}
@@ -164,7 +164,7 @@ namespace DuinoClient
 				if (uri.Last () != '/')
 					uri += '/';
 				string file = files[0];
-				string to = uri + NameFromPath (file);
+				string to = uri + Uri.EscapeDataString (NameFromPath (file));
 
 				bool isDir = Directory.Exists (file);
 				// Folders are created by writing a placeholder file inside them, which is deleted
@@ -211,7 +211,7 @@ namespace DuinoClient
 						var info = new FileInfo (src);
 						byte[] data = File.ReadAllBytes (src);
 						
-						UploadData (uri + info.Name, "PUT", data);
+						UploadData (uri + Uri.EscapeDataString (info.Name), "PUT", data);
 						items.Add (FileSystemItem.FromFSInfo (info));
 					}
 					
@@ -228,7 +228,7 @@ namespace DuinoClient
 
 		void _uploadFolder (DirectoryInfo di, string uri, string tmp)
 		{
-			uri = uri + di.Name + '/';
+			uri = uri + Uri.EscapeDataString (di.Name) + '/';
 
 			if (tmp == null) {
 				tmp = uri + "newFolder.tmp";
@@ -244,7 +244,7 @@ namespace DuinoClient
 					_uploadFolder (it as DirectoryInfo, uri, null);
 				else {
 					byte[] data = File.ReadAllBytes (it.FullName);
-					UploadData (uri + it.Name, "PUT", data);
+					UploadData (uri + Uri.EscapeDataString (it.Name), "PUT", data);
 				}
 			}
 		}
@@ -310,9 +310,9 @@ namespace DuinoClient
 			}
 			foreach (var it in cont) {
 				if (it.IsDir)
-					_deleteFolder (uri + it.Name + '/', null);
+					_deleteFolder (uri + Uri.EscapeDataString (it.Name) + '/', null);
 				else {
-					UploadString (uri + it.Name, "DELETE", "");
+					UploadString (uri + Uri.EscapeDataString (it.Name), "DELETE", "");
 				}
 			}
 			UploadString (uri, "DELETE", "");

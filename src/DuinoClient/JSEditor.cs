@@ -131,11 +131,15 @@ namespace DuinoClient
 		}
 
 		#region Async call completed handlers
+		// The client may complete on a worker thread, so the panes are filled on the GTK main loop.
 		void client_UploadStringCompleted (object sender, UploadStringCompletedEventArgs e)
 		{
-			if (CheckArgs (e)) {
-				text_in.Buffer.Text = e.Result;
-			}
+			Threads.AddIdle (0, () => {
+				if (CheckArgs (e)) {
+					text_in.Buffer.Text = e.Result;
+				}
+				return false;
+			});
 		}
 
 		/// <summary>
@@ -143,10 +147,13 @@ namespace DuinoClient
 		/// </summary>
 		void client_DownloadStringCompleted (object sender, DownloadStringCompletedEventArgs e)
 		{
-			if (CheckArgs (e)) {
-				text_in.Buffer.Text = e.Result;
-				text_out.Buffer.Text = e.Result;
-			}
+			Threads.AddIdle (0, () => {
+				if (CheckArgs (e)) {
+					text_in.Buffer.Text = e.Result;
+					text_out.Buffer.Text = e.Result;
+				}
+				return false;
+			});
 		}
 		#endregion
 
