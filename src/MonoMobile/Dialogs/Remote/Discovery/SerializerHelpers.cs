@@ -99,7 +99,7 @@ namespace MonoMobile.Dialogs.Remote.Discovery
         /// </summary>
         static private int FromString(string theString, byte[] buffer, int offset)
         {
-            byte[] temp = Encoding.UTF8.GetBytes(theString);
+            byte[] temp = Encoding.UTF8.GetBytes(theString ?? "");
             int count = temp.Length;
             
             // Write the size as an int.

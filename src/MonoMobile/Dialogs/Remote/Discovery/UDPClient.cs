@@ -101,8 +101,8 @@ namespace MonoMobile.Dialogs.Remote.Discovery
             try
             {
                 byte[] receiveBytes = client.EndReceive(ar, ref endPoint);
-                var udpState = new UdpState() { EndPoint = _receiveEndPoint, UdpClient = _udpClient };
-                _udpClient.BeginReceive(requestCallback, udpState);
+                var udpState = new UdpState() { EndPoint = _receiveEndPoint, UdpClient = client };
+                client.BeginReceive(requestCallback, udpState);
 
                 if (DataReceived != null)
                 {
@@ -117,6 +117,10 @@ namespace MonoMobile.Dialogs.Remote.Discovery
                 {
                     throw;
                 }
+            }
+            catch (ObjectDisposedException)
+            {
+                // The socket was closed by Stop, even when a later Start has reset the flag above.
             }
         }
 
