@@ -355,9 +355,9 @@ public class MainWindow: Gtk.Window
     private void HandleTVKeyPressEvent(object o, KeyPressEventArgs e)
     {
         Console.WriteLine(e.Event.State);
-        // Besides plain Control, also accepts this exact combined modifier state; any other extra
-        // modifier disables the shortcut.
-        if (e.Event.State == Gdk.ModifierType.ControlMask || (int)e.Event.State == 268435464)
+        // Besides plain Control, also accepts exactly Meta with Mod1; any other extra modifier
+        // disables the shortcut.
+        if (e.Event.State == Gdk.ModifierType.ControlMask || e.Event.State == (Gdk.ModifierType.MetaMask | Gdk.ModifierType.Mod1Mask))
         {
             if (e.Event.Key == Gdk.Key.c)
             {
@@ -887,7 +887,7 @@ public class MTreeView: Gtk.TreeView
     {
         // Ctrl shortcuts are passed on to the window's key handler instead of the tree's own
         // handling.
-        if (evnt.State == Gdk.ModifierType.ControlMask || (int)evnt.State == 268435464)
+        if (evnt.State == Gdk.ModifierType.ControlMask || evnt.State == (Gdk.ModifierType.MetaMask | Gdk.ModifierType.Mod1Mask))
         {
             return false;
         }

@@ -111,9 +111,9 @@ namespace MonoMobile.Dialogs.Remote.Discovery
             }
             catch (SocketException e)
             {
-                // Error 995 means the operation was aborted because the socket closed, and is
-                // swallowed. Any other socket error is rethrown.
-                if (e.ErrorCode != 995)
+                // OperationAborted means the socket closed, and is swallowed. Any other socket
+                // error is rethrown.
+                if (e.ErrorCode != (int)SocketError.OperationAborted)
                 {
                     throw;
                 }
