@@ -827,16 +827,16 @@ public class MainWindow: Gtk.Window
             hlist.Add(chbtns[i++]);
         }
 
-        Dialog jsdial = new Dialog("Edit History", this, DialogFlags.Modal,
+        Dialog histDialog = new Dialog("Edit History", this, DialogFlags.Modal,
             "Cancel", ResponseCancel,
             "Clear All", ResponseClearAll,
             "Clear Selection", ResponseClearSelection
         );
 
         hlist.ShowAll();
-        (jsdial.VBox).Add(hlist);
+        (histDialog.VBox).Add(hlist);
 
-        jsdial.Response += delegate(object o, ResponseArgs args) {
+        histDialog.Response += delegate(object o, ResponseArgs args) {
             ListStore model = pathSelect.Model as ListStore;
             if ((int)args.ResponseId == ResponseClearAll)
             {
@@ -863,8 +863,8 @@ public class MainWindow: Gtk.Window
                 reader.SaveHistory(hist);
             }
         };
-        jsdial.Run();
-        jsdial.Destroy();
+        histDialog.Run();
+        histDialog.Destroy();
     }
 }
 
