@@ -18,7 +18,7 @@ namespace DuinoFinder.Tests
 	public class DeviceTests
 	{
 		static readonly string Root = Gui.Folder ("b.js", "docs/my file.txt", "docs/#sub/z.txt");
-		static readonly string Url = Serve ();
+		internal static readonly string Url = Serve ();
 
 		static string Serve ()
 		{

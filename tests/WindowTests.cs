@@ -137,18 +137,30 @@ namespace DuinoFinder.Tests
 		public void EditHistoryClearsTheTickedEntriesOrAll ()
 		{
 			Directory.CreateDirectory (Gui.AppDir);
-			File.WriteAllLines (history, new[] { "/", "/tmp", "/usr" });
+			File.WriteAllLines (history, new[] { "/", "/tmp", "/usr", "/var", "/opt" });
 			var win = new MainWindow ();
-			Gui.OnDialog<Dialog> (d => {
-				d.VBox.AllChildren.OfType<VBox> ().Last ().Children.OfType<CheckButton> ().ElementAt (1).Active = true;
+			Action<int[]> tick = rows => Gui.OnDialog<Dialog> (d => {
+				foreach (int row in rows)
+					d.VBox.AllChildren.OfType<VBox> ().Last ().Children.OfType<CheckButton> ().ElementAt (row).Active = true;
 				d.Respond (3);
 			});
+			tick (new[] { 1 });
 			win.EditHistory (null, null);
-			Assert.Equal (new[] { "/", "/usr" }, File.ReadAllLines (history));
+			Assert.Equal (new[] { "/", "/usr", "/var", "/opt" }, File.ReadAllLines (history));
+
+			// With a device folder open, removing rows from the path list starts no listings.
+			win.SetPath (DeviceTests.Url);
+			Gui.Until (() => Gui.Names (win).Contains ("b.js"));
+			var errors = new System.Collections.Generic.List<Exception> ();
+			Gui.Get<FSReader> (win, "reader").Exceptions = errors.Add;
+			tick (new[] { 1, 2 });
+			win.EditHistory (null, null);
+			Assert.Equal (new[] { "/", "/opt" }, File.ReadAllLines (history));
 
 			Gui.OnDialog<Dialog> (d => d.Respond (2));
 			win.EditHistory (null, null);
 			Assert.Empty (File.ReadAllLines (history));
+			Assert.Empty (errors);
 		}
 
 		[Fact]

@@ -24,6 +24,8 @@ public class MainWindow: Gtk.Window
     Statusbar statusbar;
     ProgressBar progressbar;
     ComboBoxEntry pathSelect;
+    // Set while Edit History removes rows from pathSelect's list, which raises Changed per row.
+    bool editingHistory;
     TreeView treeview;
     Button btn_refresh;
     Button btn_cancel;
@@ -162,9 +164,9 @@ public class MainWindow: Gtk.Window
         };
         // Reloads only for changes made while the entry is unfocused (choosing from the list or
         // setting Text in code); typing goes through Activated instead, so each keystroke does not
-        // start a reload.
+        // start a reload. Rows removed by Edit History start none either.
         pathSelect.Changed += delegate(object sender, EventArgs e) {
-            if (!pathSelect.Entry.HasFocus)
+            if (!pathSelect.Entry.HasFocus && !editingHistory)
             {
                 Reload();
             }
@@ -838,6 +840,7 @@ public class MainWindow: Gtk.Window
 
         histDialog.Response += delegate(object o, ResponseArgs args) {
             ListStore model = pathSelect.Model as ListStore;
+            editingHistory = true;
             if ((int)args.ResponseId == ResponseClearAll)
             {
                 model.Clear();
@@ -862,6 +865,7 @@ public class MainWindow: Gtk.Window
                 }
                 reader.SaveHistory(hist);
             }
+            editingHistory = false;
         };
         histDialog.Run();
         histDialog.Destroy();
